@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Threading;
+using System.Windows.Forms;
+using System.Web.Script.Serialization;
+using System.ServiceProcess;
+using System.Security.Principal;
+using System.Runtime.InteropServices;
+
+namespace LanmeLio
+{
+    /// <summary>
+    /// ETW process-flow layer — the live "who is hitting", without netstat races.
+    /// Kernel-Network provider: TCP send/connect/retransmit + UDP send events per
+    /// destination, owned by a real PID, with bytes.
+    /// Needs admin and an x64 process (record sizes are x64 native);
+    /// everything degrades silently otherwise.
+    /// </summary>
+    public class EtwNet
+    {
+        private const string SessionName = "DORSADEX-Doctor-Net";
+        private static readonly Guid KernelNetwork = new Guid("7DD42A49-5329-4832-8DFD-43D979153A88");
+
+        public class Flow
+        {
+            public int Pid;
+            public string Proto;
+            public string Ip;
+            public int Port;
+            public long Pkts, Bytes, Retrans;
+            public DateTime First, Last;
+        }
+        public readonly Dictionary<string, Flow> Flows = new Dictionary<string, Flow>();
+        public string Error;
+        public long Events;
+
+        ulong session, trace;
+        IntPtr props = IntPtr.Zero, logfile = IntPtr.Zero;
+        Thread pump;
+        EventRecordCallback cb;
+        int myPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate void EventRecordCallback(IntPtr rec);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int StartTraceW(out ulong h, string name, IntPtr props);
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int ControlTraceW(ulong h, string name, IntPtr props, uint code);
+        [DllImport("advapi32.dll")]
+        static extern int EnableTraceEx2(ulong h, ref Guid provider, uint ctl, byte level, ulong any, ulong all, uint timeout, IntPtr p);
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern ulong OpenTraceW(IntPtr logfile);
+        [DllImport("advapi32.dll")]
+        static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
+        [DllImport("advapi32.dll")]
+        static extern int CloseTrace(ulong h);
+
+        public static bool IsAdmin()
+        {
+            try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+            catch { return false; }
+        }
+
+        // EVENT_TRACE_PROPERTIES: fixed fields up to LoggerThreadId take 104 bytes, then the two name offsets, then the names.
+        IntPtr NewProps()
+        {
+            // On x64 this is 104 + 8 + 8 = 120. The names follow at that offset in two 1024-byte
+            // blocks, so the buffer is 2168 bytes.
+            int namesOff = 104 + IntPtr.Size + 8;
+            int size = namesOff + 2048;
+            IntPtr p = Marshal.AllocHGlobal(size);
+            // AllocHGlobal does not zero memory, and every field not written below must read as
+            // zero.
+            for (int i = 0; i < size; i++) Marshal.WriteByte(p, i, 0);
+            Marshal.WriteInt32(p, 0, size);                 // Wnode.BufferSize
+            Marshal.WriteInt32(p, 40, 1);                   // Wnode.ClientContext = QPC clock
+            Marshal.WriteInt32(p, 44, 0x00020000);          // Wnode.Flags = WNODE_FLAG_TRACED_GUID
+            Marshal.WriteInt32(p, 48, 64);                  // BufferSize
+            Marshal.WriteInt32(p, 64, 256);                 // LogFileMode = EVENT_TRACE_REAL_TIME_MODE
+            Marshal.WriteInt32(p, 68, 1);                   // FlushTimer
+            // LogFileNameOffset points to the second block and LoggerNameOffset to the first,
+            // where StartTraceW copies the session name.
+            Marshal.WriteInt32(p, 104 + IntPtr.Size, namesOff + 1024);
+            Marshal.WriteInt32(p, 104 + IntPtr.Size + 4, namesOff);
+            return p;
+        }
+
+        public bool Start()
+        {
+            if (IntPtr.Size != 8) { Error = "32-bit"; return false; }
+            if (!IsAdmin()) { Error = "not admin"; return false; }
+            try
+            {
+                props = NewProps();
+                int rc = StartTraceW(out session, SessionName, props);
+                // 183 is ERROR_ALREADY_EXISTS. Stopping by name with handle 0 and code 1 ends the
+                // leftover session. A scratch buffer takes the stop results, so props reaches the
+                // retry unchanged.
+                if (rc == 183)           // already exists (crashed run) — reclaim
+                {
+                    IntPtr q = NewProps();
+                    ControlTraceW(0, SessionName, q, 1);
+                    Marshal.FreeHGlobal(q);
+                    rc = StartTraceW(out session, SessionName, props);
+                }
+                if (rc != 0) { Error = "StartTrace " + rc; return false; }
+
+                Guid g = KernelNetwork;
+                // Control code 1 enables the provider at level 5, and keyword 0x30 limits it to
+                // TCP and UDP events. Stop then tears down the session this call already started.
+                rc = EnableTraceEx2(session, ref g, 1, 5, 0x30 /*TCP+UDP*/, 0, 0, IntPtr.Zero);
+                if (rc != 0) { Error = "EnableTrace " + rc; Stop(); return false; }
+
+                // EVENT_TRACE_LOGFILE (x64 = 448 bytes)
+                logfile = Marshal.AllocHGlobal(448);
+                for (int i = 0; i < 448; i++) Marshal.WriteByte(logfile, i, 0);
+                Marshal.WriteIntPtr(logfile, 8, Marshal.StringToHGlobalUni(SessionName)); // LoggerName
+                Marshal.WriteInt32(logfile, 28, (int)(0x10000000u | 0x00000100u));        // PROCESS_TRACE_MODE_EVENT_RECORD|REAL_TIME
+                // The delegate is kept in a field so it outlives every native call made through
+                // its function pointer.
+                cb = OnEvent;
+                Marshal.WriteIntPtr(logfile, 424, Marshal.GetFunctionPointerForDelegate(cb)); // EventRecordCallback
+                trace = OpenTraceW(logfile);
+                if (trace == ulong.MaxValue) { Error = "OpenTrace " + Marshal.GetLastWin32Error(); Stop(); return false; }
+
+                // ProcessTrace blocks until the session stops, so it runs on a background thread
+                // that cannot hold the process open.
+                pump = new Thread(() => { try { ProcessTrace(new[] { trace }, 1, IntPtr.Zero, IntPtr.Zero); } catch { } });
+                pump.IsBackground = true;
+                pump.Start();
+                return true;
+            }
+            catch (Exception e) { Error = e.GetType().Name + ": " + e.Message; return false; }
+        }
+
+        static int Port(IntPtr p, int off)     // event port: big-endian in the low word
+        {
+            // The ushort cast stops sign extension. For example, port 443 is stored as bytes 01
+            // BB, read as 0xBB01 and swapped back to 0x01BB.
+            int v = (ushort)Marshal.ReadInt16(p, off);
+            return ((v & 0xff) << 8) | (v >> 8);
+        }
+
+        void OnEvent(IntPtr rec)
+        {
+            try
+            {
+                byte[] prov = new byte[16];
+                Marshal.Copy(IntPtr.Add(rec, 24), prov, 0, 16);
+                if (new Guid(prov) != KernelNetwork) return;               // EVENT_HEADER.ProviderId
+                int opcode = (ushort)Marshal.ReadInt16(rec, 40);           // EVENT_HEADER.EventDescriptor.Id
+                int userLen = (ushort)Marshal.ReadInt16(rec, 86);          // EVENT_RECORD.UserDataLength
+                IntPtr data = Marshal.ReadIntPtr(rec, 96);                 // UserData
+                switch (opcode)
+                {
+                    case 10: case 12: case 14: case 42: break;             // send connect retrans udp-send
+                    default: return;
+                }
+                // 20 bytes covers every field read below: PID at 0, size at 4, address at 8 and
+                // port at 16.
+                if (userLen < 20 || data == IntPtr.Zero) return;
+                int pid = Marshal.ReadInt32(data, 0);
+                // This skips the tool's own traffic and PIDs 0 and 4 (Idle and System).
+                if (pid == myPid || pid == 0 || pid == 4) return;
+                long size = (uint)Marshal.ReadInt32(data, 4);
+                // The address keeps its memory order, which IPAddress takes as network order, so
+                // the text form matches the wire.
+                var daddr = new IPAddress((uint)Marshal.ReadInt32(data, 8));
+                int dport = Port(data, 16);
+                string proto = opcode == 42 ? "udp" : "tcp";
+                string key = pid + "|" + proto + "|" + daddr + ":" + dport;
+                // OnEvent runs on the pump thread while Snapshot is called from another thread, so
+                // all access to Flows and Events goes through this lock.
+                lock (Flows)
+                {
+                    Events++;
+                    Flow f;
+                    if (!Flows.TryGetValue(key, out f))
+                    {
+                        // Past 20000 entries new destinations are dropped, but existing flows keep
+                        // counting.
+                        if (Flows.Count > 20000) return;
+                        Flows[key] = f = new Flow { Pid = pid, Proto = proto, Ip = daddr.ToString(), Port = dport, First = DateTime.UtcNow };
+                    }
+                    f.Last = DateTime.UtcNow;
+                    // Id 14 counts only as a retransmit, 12 adds a packet without bytes, and 10
+                    // and 42 add a packet and its size.
+                    if (opcode == 14) f.Retrans++;
+                    else if (opcode != 12) { f.Pkts++; f.Bytes += size; }
+                    else f.Pkts++;
+                }
+            }
+            catch { }
+        }
+
+        public List<Flow> Snapshot()
+        {
+            // The list is a copy, but its Flow objects are the live ones the pump thread keeps
+            // updating.
+            lock (Flows) return Flows.Values.ToList();
+        }
+
+        public void Stop()
+        {
+            try
+            {
+                // Stopping the session makes ProcessTrace return. Zeroing the handles makes a
+                // repeated Stop skip these calls, and Join waits at most 3 s.
+                if (session != 0 && props != IntPtr.Zero) { ControlTraceW(session, null, props, 1); session = 0; }
+                if (trace != 0 && trace != ulong.MaxValue) { CloseTrace(trace); trace = 0; }
+                if (pump != null) pump.Join(3000);
+            }
+            catch { }
+        }
+    }
+}
