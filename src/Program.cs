@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
@@ -217,6 +221,266 @@ namespace LanmeLio
                 if (pump != null) pump.Join(3000);
             }
             catch { }
+        }
+    }
+
+    /// <summary>One finding: Status is "ok", "fail" or "warn"; anything else shows as info.</summary>
+    public class Ev
+    {
+        public string Step;
+        public string Status;
+        public string Title;
+        public string Detail;
+    }
+
+    /// <summary>
+    /// The report: every event is kept for the text form and, once a report server has issued
+    /// a code, queued for the background sender that uploads it about once a second.
+    /// </summary>
+    public class Report
+    {
+        public string Id;
+        public string LastError;
+        private string panel;
+        private Dictionary<string, object> info = new Dictionary<string, object>();
+        private readonly List<Ev> all = new List<Ev>();
+        private readonly List<Ev> queue = new List<Ev>();
+        private readonly ManualResetEvent stop = new ManualResetEvent(false);
+        private Thread sender;
+        private int finished;
+
+        public int Pending
+        {
+            get { lock (queue) return queue.Count; }
+        }
+
+        public bool Start(string[] panels, Dictionary<string, object> info)
+        {
+            this.info = info;
+            foreach (var p in panels)
+            {
+                try
+                {
+                    var r = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Post(p + "api/doctor/start", info));
+                    object id;
+                    if (r == null || !r.TryGetValue("id", out id) || id == null) { LastError = p + ": no id"; continue; }
+                    panel = p;
+                    Id = id.ToString();
+                    LastError = null;
+                    sender = new Thread(() => { while (!stop.WaitOne(1000)) Flush(); }) { IsBackground = true };
+                    sender.Start();
+                    return true;
+                }
+                catch (Exception e) { LastError = p + ": " + e.Message; }
+            }
+            return false;
+        }
+
+        public void Add(Ev e)
+        {
+            lock (all) all.Add(e);
+            if (Id != null) lock (queue) queue.Add(e);
+        }
+
+        public void Finish()
+        {
+            // Closing the window and the worker's end may both call this.
+            if (Interlocked.Exchange(ref finished, 1) == 1 || Id == null) return;
+            stop.Set();
+            sender.Join();
+            Flush();
+            try { Post(panel + "api/doctor/" + Id + "/finish", new Dictionary<string, object>()); }
+            catch (Exception e) { LastError = e.Message; }
+        }
+
+        // Only the sender, or Finish once the sender has ended, calls this; Add only appends,
+        // so the first batch.Length items are still the ones sent.
+        private void Flush()
+        {
+            Ev[] batch;
+            lock (queue) batch = queue.ToArray();
+            if (batch.Length == 0) return;
+            try
+            {
+                Post(panel + "api/doctor/" + Id + "/events", batch);
+                lock (queue) queue.RemoveRange(0, batch.Length);
+                LastError = null;
+            }
+            catch (Exception e) { LastError = e.Message; }
+        }
+
+        private static string Post(string url, object body)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = "POST";
+            req.ContentType = "application/json; charset=utf-8";
+            req.Timeout = req.ReadWriteTimeout = 5000;
+            byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
+            using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+            using (var resp = req.GetResponse())
+            using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                return r.ReadToEnd();
+        }
+
+        public string AsText()
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine("کد گزارش: " + (Id ?? "-"));
+            foreach (var kv in info)
+            {
+                var d = kv.Value as Dictionary<string, object>;
+                sb.AppendLine(kv.Key + ": " + (d == null ? kv.Value : ""));
+                if (d != null)
+                    foreach (var x in d) sb.AppendLine("    " + x.Key + ": " + x.Value);
+            }
+            sb.AppendLine();
+            lock (all)
+                foreach (var e in all)
+                {
+                    sb.AppendLine("[" + e.Status + "] " + e.Title);
+                    if (!string.IsNullOrEmpty(e.Detail)) sb.AppendLine("    " + e.Detail);
+                }
+            return sb.ToString();
+        }
+    }
+
+    /// <summary>
+    /// The checks. Every finding goes through Emit, into the report and to the window; progress
+    /// text goes to OnStatus. Cancel is polled between steps and once a second while recording.
+    /// </summary>
+    public class Doctor
+    {
+        public volatile bool Cancel;
+        public readonly Report Rep = new Report();
+        public Action<Ev> OnEvent;
+        public Action<string> OnStatus;
+        public string[] Panels = (ConfigurationManager.AppSettings["Panels"] ?? "")
+            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
+        private readonly List<string> fails = new List<string>();
+        private readonly List<string> warns = new List<string>();
+
+        public Dictionary<string, object> DeviceInfo()
+        {
+            var d = new Dictionary<string, object>();
+            d["os"] = Environment.OSVersion.ToString();
+            d["x64"] = Environment.Is64BitProcess;
+            d["admin"] = EtwNet.IsAdmin();
+            d["clr"] = Environment.Version.ToString();
+            return d;
+        }
+
+        private void Emit(string step, string status, string title, string detail)
+        {
+            var e = new Ev { Step = step, Status = status, Title = title, Detail = detail };
+            if (status == "fail") fails.Add(title);
+            if (status == "warn") warns.Add(title);
+            Rep.Add(e);
+            OnEvent(e);
+        }
+
+        public void RunFull(string host)
+        {
+            OnStatus("بررسی شبکه...");
+            var up = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).ToList();
+            // Only the interface table is read; nothing is sent to the gateway.
+            var gw = up.Where(n => n.GetIPProperties().GatewayAddresses.Count > 0).Select(n => n.Name).ToList();
+            if (gw.Count > 0) Emit("network", "ok", "شبکه وصل است", string.Join(", ", gw));
+            else Emit("network", "fail", "هیچ کارت شبکه\u200Cای با گیت\u200Cوی وصل نیست", null);
+            if (Cancel) return;
+
+            var wg = up.Where(n => Route.IsTunnel((n.Name + " " + n.Description).ToLowerInvariant())).Select(n => n.Name).ToList();
+            if (wg.Count > 0) Emit("tunnel", "ok", "تونل وصل است", string.Join(", ", wg));
+            else Emit("tunnel", "warn", "تونل وصل نیست", "هیچ کارت شبکه\u200Cای برای تونل پیدا نشد.");
+
+            foreach (var p in Panels)
+            {
+                if (Cancel) return;
+                var u = new Uri(p);
+                Probe("panel", "سرور گزارش", u.Host, u.Port);
+            }
+            if (Cancel) return;
+            if (!string.IsNullOrEmpty(host))
+            {
+                // MainForm keeps a port written after ':'; without one the domain is tried on 443.
+                var parts = host.Split(':');
+                int port;
+                if (parts.Length < 2 || !int.TryParse(parts[1], out port)) port = 443;
+                Probe("domain", "دامنه", parts[0], port);
+                if (Cancel) return;
+            }
+            Verdict();
+        }
+
+        private void Probe(string step, string what, string host, int port)
+        {
+            OnStatus("بررسی " + what + " " + host + "...");
+            IPAddress ip;
+            try { ip = Dns.GetHostAddresses(host)[0]; }
+            catch (Exception e)
+            {
+                Emit(step, "fail", "نام " + host + " پیدا نشد (DNS)", e.Message);
+                return;
+            }
+            string via = Route.Via(ip.ToString());
+            string ping;
+            // Many servers drop ping, so its answer is shown but never counts as a fail.
+            try
+            {
+                var r = new Ping().Send(ip, 2000);
+                ping = r.Status == IPStatus.Success ? r.RoundtripTime + " ms" : "بی\u200Cپاسخ";
+            }
+            catch { ping = "بی\u200Cپاسخ"; }
+            bool ok;
+            using (var c = new TcpClient(ip.AddressFamily))
+            {
+                try { ok = c.BeginConnect(ip, port, null, null).AsyncWaitHandle.WaitOne(4000) && c.Connected; }
+                catch { ok = false; }
+            }
+            string detail = ip + ":" + port + "   ·   مسیر: " + (via ?? "نامشخص") + "   ·   پینگ: " + ping;
+            if (ok) Emit(step, "ok", what + " " + host + " در دسترس است", detail);
+            else Emit(step, "fail", what + " " + host + " روی پورت " + port + " وصل نشد", detail);
+        }
+
+        public void RunCapture(int secs)
+        {
+            var etw = new EtwNet();
+            if (!etw.Start())
+                Emit("etw", "warn", "UDP بازی فقط وقتی برنامه با دسترسی ادمین اجرا شود دیده می\u200Cشود", etw.Error);
+            var seen = new HashSet<string>();
+            for (int left = secs; left > 0 && !Cancel; left--)
+            {
+                OnStatus("در حال ضبط: " + left + " ثانیه مانده. همین حالا وارد بازی شوید.");
+                foreach (var c in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
+                {
+                    if (c.State != TcpState.Established || !seen.Add(c.RemoteEndPoint.ToString())) continue;
+                    string via = Route.Via(c.RemoteEndPoint.Address.ToString());
+                    // A direct route bypasses the tunnel.
+                    Emit("connection", via == "direct" ? "warn" : "info", "اتصال به " + c.RemoteEndPoint, "مسیر: " + (via ?? "نامشخص"));
+                }
+                Thread.Sleep(1000);
+            }
+            etw.Stop();
+            var flows = etw.Snapshot();
+            foreach (var f in flows)
+            {
+                string name;
+                try { name = Process.GetProcessById(f.Pid).ProcessName; }
+                catch { name = f.Pid.ToString(); }
+                string via = Route.Via(f.Ip);
+                Emit("flow", via == "direct" || f.Retrans > 0 ? "warn" : "info",
+                    name + "  " + f.Proto + "  " + f.Ip + ":" + f.Port,
+                    "بسته: " + f.Pkts + "   ·   بایت: " + f.Bytes + "   ·   ارسال دوباره: " + f.Retrans + "   ·   مسیر: " + (via ?? "نامشخص"));
+            }
+            if (seen.Count == 0 && flows.Count == 0) Emit("capture", "fail", "هیچ اتصالی دیده نشد", null);
+            Verdict();
+        }
+
+        private void Verdict()
+        {
+            if (fails.Count > 0) Emit("verdict", "fail", "مشکل: " + string.Join("، ", fails), null);
+            else if (warns.Count > 0) Emit("verdict", "warn", "هشدار: " + string.Join("، ", warns), null);
+            else Emit("verdict", "ok", "مشکلی پیدا نشد",
+                "اگر ورود به بازی هنوز مشکل دارد، «ضبط هنگام ورود به بازی» را بزنید و همان لحظه وارد بازی شوید.");
         }
     }
 }

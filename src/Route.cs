@@ -49,9 +49,15 @@ namespace LanmeLio
                 if (GetBestInterface(dest, out idx) != 0) return null;
                 string n;
                 if (!names.TryGetValue((int)idx, out n)) return null;
-                return (n.Contains("wireguard") || n.Contains("dorsadex") || n.Contains("wg")) ? "wg" : "direct";
+                return IsTunnel(n) ? "wg" : "direct";
             }
             catch { return null; }
+        }
+
+        /// <summary>The name test Via uses; Doctor's tunnel step applies it to each interface.</summary>
+        public static bool IsTunnel(string n)
+        {
+            return n.Contains("wireguard") || n.Contains("dorsadex") || n.Contains("wg");
         }
     }
 }
