@@ -255,15 +255,20 @@ namespace LanmeLio
                     // Finish runs on every path, including errors and Stop, so the report is
                     // always closed out.
                     doc.Rep.Finish();
-                    BeginInvoke(new Action(() =>
+                    // If the window closed while the worker ran, there is nothing left to update.
+                    try
                     {
-                        SetBusy(false);
-                        // The Cancel flag decides whether the run is reported as stopped or
-                        // finished. The report code is shown only if the server issued one.
-                        lblStatus.Text = doc.Cancel
-                            ? "متوقف شد."
-                            : "تمام شد." + (doc.Rep.Id != null ? " کد گزارش " + doc.Rep.Id + " را به پشتیبانی بدهید." : "");
-                    }));
+                        BeginInvoke(new Action(() =>
+                        {
+                            SetBusy(false);
+                            // The Cancel flag decides whether the run is reported as stopped or
+                            // finished. The report code is shown only if the server issued one.
+                            lblStatus.Text = doc.Cancel
+                                ? "متوقف شد."
+                                : "تمام شد." + (doc.Rep.Id != null ? " کد گزارش " + doc.Rep.Id + " را به پشتیبانی بدهید." : "");
+                        }));
+                    }
+                    catch (InvalidOperationException) { }
                 }
             }) { IsBackground = true };
             worker.Start();

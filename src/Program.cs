@@ -58,7 +58,7 @@ namespace LanmeLio
         static extern int ControlTraceW(ulong h, string name, IntPtr props, uint code);
         [DllImport("advapi32.dll")]
         static extern int EnableTraceEx2(ulong h, ref Guid provider, uint ctl, byte level, ulong any, ulong all, uint timeout, IntPtr p);
-        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern ulong OpenTraceW(IntPtr logfile);
         [DllImport("advapi32.dll")]
         static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
@@ -219,6 +219,10 @@ namespace LanmeLio
                 if (session != 0 && props != IntPtr.Zero) { ControlTraceW(session, null, props, 1); session = 0; }
                 if (trace != 0 && trace != ulong.MaxValue) { CloseTrace(trace); trace = 0; }
                 if (pump != null) pump.Join(3000);
+                // The native blocks Start allocated are freed here, and zeroed so a repeated Stop
+                // skips them.
+                if (logfile != IntPtr.Zero) { Marshal.FreeHGlobal(Marshal.ReadIntPtr(logfile, 8)); Marshal.FreeHGlobal(logfile); logfile = IntPtr.Zero; }
+                if (props != IntPtr.Zero) { Marshal.FreeHGlobal(props); props = IntPtr.Zero; }
             }
             catch { }
         }
