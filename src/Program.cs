@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,9 +9,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using System.ServiceProcess;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 
@@ -47,7 +44,7 @@ namespace LanmeLio
         IntPtr props = IntPtr.Zero, logfile = IntPtr.Zero;
         Thread pump;
         EventRecordCallback cb;
-        int myPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+        int myPid = Process.GetCurrentProcess().Id;
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         delegate void EventRecordCallback(IntPtr rec);
