@@ -155,10 +155,10 @@ namespace LanmeLio
                 byte[] prov = new byte[16];
                 Marshal.Copy(IntPtr.Add(rec, 24), prov, 0, 16);
                 if (new Guid(prov) != KernelNetwork) return;               // EVENT_HEADER.ProviderId
-                int opcode = (ushort)Marshal.ReadInt16(rec, 40);           // EVENT_HEADER.EventDescriptor.Id
+                int eventId = (ushort)Marshal.ReadInt16(rec, 40);          // EVENT_HEADER.EventDescriptor.Id
                 int userLen = (ushort)Marshal.ReadInt16(rec, 86);          // EVENT_RECORD.UserDataLength
                 IntPtr data = Marshal.ReadIntPtr(rec, 96);                 // UserData
-                switch (opcode)
+                switch (eventId)
                 {
                     case 10: case 12: case 14: case 42: break;             // send connect retrans udp-send
                     default: return;
@@ -174,7 +174,7 @@ namespace LanmeLio
                 // the text form matches the wire.
                 var daddr = new IPAddress((uint)Marshal.ReadInt32(data, 8));
                 int dport = Port(data, 16);
-                string proto = opcode == 42 ? "udp" : "tcp";
+                string proto = eventId == 42 ? "udp" : "tcp";
                 string key = pid + "|" + proto + "|" + daddr + ":" + dport;
                 // OnEvent runs on the pump thread while Snapshot is called from another thread, so
                 // all access to Flows and Events goes through this lock.
@@ -192,8 +192,8 @@ namespace LanmeLio
                     f.Last = DateTime.UtcNow;
                     // Id 14 counts only as a retransmit, 12 adds a packet without bytes, and 10
                     // and 42 add a packet and its size.
-                    if (opcode == 14) f.Retrans++;
-                    else if (opcode != 12) { f.Pkts++; f.Bytes += size; }
+                    if (eventId == 14) f.Retrans++;
+                    else if (eventId != 12) { f.Pkts++; f.Bytes += size; }
                     else f.Pkts++;
                 }
             }
